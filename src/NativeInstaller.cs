@@ -67,7 +67,7 @@ internal static class NativeInstaller {
             string ce = Path.Combine(local, "TordaTra"); Directory.CreateDirectory(ce);
             if (!UpgradePolicy.HasNoReparse(local, ce)) throw new IOException("TordaTra directory is a junction.");
             // The folder name joins the version with the first 12 hex digits of the hash, for
-            // example 0.5.0-2b812d9a2724.
+            // example 0.5.0-1edd4da480f0.
             string installDirectory = Path.Combine(ce, "native-app", NativePayload.Version + "-" + NativePayload.Sha256.Substring(0, 12)); Directory.CreateDirectory(installDirectory);
             if (!UpgradePolicy.HasNoReparse(ce, installDirectory)) throw new IOException("Installation path is a junction.");
             string appPath = Extract(installDirectory);

@@ -4,5 +4,5 @@
 /// </summary>
 internal static class NativePayload {
     public const string Version = "0.5.0";
-    public const string Sha256 = "2b812d9a27245dcd49cd869b5d33aa9674220ad682236ea894d515e31edf423b";
+    public const string Sha256 = "1edd4da480f09c7bfa751c4cf9e94a51d476ebb259c58b4d5530ce7124a06d45";
 }
