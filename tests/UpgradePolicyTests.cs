@@ -59,10 +59,10 @@ public class UpgradePolicyTests : IDisposable {
 
         Assert.Equal(2, UpgradePolicy.Retire(root, found, rollback));
 
-        string[] lines = File.ReadAllLines(Path.Combine(rollback, "restore.tsv"));
-        Assert.Equal(new[] { "1-TordaTra-Native.exe", "2-TordaTra-Native.exe" }, lines.Select(line => line.Split('\t')[0]));
-        Assert.Equal(new[] { first, second }.OrderBy(p => p), lines.Select(line => line.Split('\t')[2]).OrderBy(p => p));
-        foreach (string[] fields in lines.Select(line => line.Split('\t'))) {
+        string[][] rows = File.ReadAllLines(Path.Combine(rollback, "restore.tsv")).Select(line => line.Split('\t')).ToArray();
+        Assert.Equal(new[] { "1-TordaTra-Native.exe", "2-TordaTra-Native.exe" }, rows.Select(fields => fields[0]));
+        Assert.Equal(new[] { first, second }.OrderBy(p => p), rows.Select(fields => fields[2]).OrderBy(p => p));
+        foreach (string[] fields in rows) {
             Assert.Equal(found.Single(f => f.Path == fields[2]).Hash, fields[1]);
             Assert.Equal(fields[1], UpgradePolicy.Hash(Path.Combine(rollback, fields[0])));
             Assert.False(File.Exists(fields[2]));
